@@ -1,0 +1,6 @@
+using System.Windows;
+
+namespace UDPTunnel {
+    public partial class App : Application {
+    }
+}
