@@ -4,11 +4,9 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using UDPTunnel.Packets;
 using System.Net.Sockets;
-using WStandardLibrary.Network.Tunnel;
 using System.Windows.Threading;
 using WStandardLibrary.Extensions;
 using System.Security.Principal;
-using WStandardLibrary.Network.ViewModels;
 
 namespace UDPTunnel {
     /// <summary>
