@@ -40,7 +40,6 @@ namespace WStandardLibrary.Network.Socket.TCP
             var thread = new Thread(() => accept(newListener));
             thread.IsBackground = true;
             thread.Start();
-            if (BindingAttemptResult != null) BindingAttemptResult(this, new SocketBindingAttemptResultEventArgs(BindingAttemptResultTypes.Succes, ""));
         }
 
         public void StopListening()
@@ -68,7 +67,6 @@ namespace WStandardLibrary.Network.Socket.TCP
 
     public enum BindingAttemptResultTypes
     {
-        Succes,
         Failed
     }
 
