@@ -48,6 +48,7 @@ namespace UDPTunnel
                 return;
             }
 
+            if (proposedUdpCommunicator != null) proposedUdpCommunicator.Dispose();
             proposedUdpCommunicator = data.ToUDPCommunicator();
             if (proposedUdpCommunicator.Initialize())
             {
@@ -130,7 +131,10 @@ namespace UDPTunnel
                             if (OnCableConfirmed != null) OnCableConfirmed(proposedCable);
                         }
                         else
+                        {
+                            proposedUdpCommunicator.Dispose();
                             MessageBox.Show("The remote host confirmed a different cable as we proposed. Cables probably out of sync. Please restart the application.");
+                        }
                     }
                     else
                     {

@@ -61,13 +61,15 @@ namespace UDPTunnel
         void host_NewClientConnected(object sender, NewClientConnectedEventArgs e)
         {
             e.NewClient.Disconnected += client_Disconnected;
-            ConnectToRemoteEndpointControl.OnDisconnectButtonClicked += () => e.NewClient.Dispose();
+            ConnectToRemoteEndpointContol.OnDisconnectButtonClickedDelegate disposeClient = () => e.NewClient.Dispose();
+            ConnectToRemoteEndpointControl.OnDisconnectButtonClicked += disposeClient;
+            e.NewClient.Disconnected += (s, args) => ConnectToRemoteEndpointControl.OnDisconnectButtonClicked -= disposeClient;
             handleNewConnection(e.NewClient);
         }
 
         void host_BindingAttemptResult(object sender, SocketBindingAttemptResultEventArgs e)
         {
-            if (e.Result == BindingAttemptResultTypes.Failed)
+            if (e.Result == BindingAttemptResultTypes.Failed && OnNewConnectionStatus != null)
                 OnNewConnectionStatus("Binding failed: " + e.Message);
         }
 
