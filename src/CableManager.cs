@@ -170,7 +170,6 @@ namespace UDPTunnel
         {
             var localIdentifier = getIdentifier((UdpCommunicator)sender);
             if (!localIdentifier.HasValue) return;
-            var cable = Cables[localIdentifier.Value];
 
             var encapsulatedPacket = new PacketData();
             encapsulatedPacket.CableIdentifier = localIdentifier.Value;
