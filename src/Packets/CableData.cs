@@ -40,14 +40,11 @@ namespace UDPTunnel.Packets {
             this.Identifier *= -1;
             ushort localApplicationPort = this.LocalApplicationPort;
             ushort localCablePort = this.LocalCablePort;
-            ushort remoteApplicationPort = this.RemoteApplicationPort;
-            ushort remoteCablePort = this.RemoteCablePort;
             bool localRandomCablePort = this.LocalRandomCablePort;
-            bool remoteRandomCablePort = this.RemoteRandomCablePort;
 
-            this.LocalApplicationPort = remoteApplicationPort;
-            this.LocalCablePort = remoteCablePort;
-            this.LocalRandomCablePort = remoteRandomCablePort;
+            this.LocalApplicationPort = this.RemoteApplicationPort;
+            this.LocalCablePort = this.RemoteCablePort;
+            this.LocalRandomCablePort = this.RemoteRandomCablePort;
 
             this.RemoteApplicationPort = localApplicationPort;
             this.RemoteCablePort = localCablePort;
