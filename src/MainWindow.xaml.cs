@@ -176,7 +176,7 @@ namespace UDPTunnel {
             // An empty box counts as valid so the form is not shown in red before anything is
             // typed.
             if (ushort.TryParse(textBox.Text, out buffer) || textBox.Text == "") {
-                textBox.Background = new SolidColorBrush(Color.FromRgb(255, 255, 255));
+                textBox.Background = new SolidColorBrush(Colors.White);
             }
             else {
                 textBox.Background = new SolidColorBrush(Color.FromRgb(255, 175, 175));
